@@ -144,26 +144,26 @@ namespace KisameSurvivor.Fx
 		{
 			// The guard rejects directions shorter than 0.1, which LookRotation cannot orient.
 			var rot = Quaternion.LookRotation(forward.sqrMagnitude > 0.01f ? forward : Vector3.forward, Vector3.up);
-			KisameEffect.Spawn("mptc04", "Play", pos, rot, 0.22f * size);                     // water crescents
-			KisameEffect.Spawn("mptc06", "Play", pos - Vector3.up * 0.4f * size, rot, 0.4f * size);  // bite splat
+			KisameEffect.Spawn("mptc04", "Play", pos, rot, 0.22f * size, false);                     // water crescents
+			KisameEffect.Spawn("mptc06", "Play", pos - Vector3.up * 0.4f * size, rot, 0.4f * size, false);  // bite splat
 		}
 
 		/// <summary>Grab connect pop: radial crescents + impact ring + splip layer.</summary>
 		public static void StormPop(Vector3 pos, Quaternion rot, float size)
 		{
-			KisameEffect.Spawn("mptc03", "Play", pos, rot, 0.35f * size);                     // radial crescents
-			KisameEffect.Spawn("mptc07", "Play", pos - Vector3.up * 0.5f * size, rot, 0.5f * size);  // impact ring
-			KisameEffect.Spawn("mptc02", "Play", pos, rot, 0.6f * size);                      // splip layer
+			KisameEffect.Spawn("mptc03", "Play", pos, rot, 0.35f * size, false);                     // radial crescents
+			KisameEffect.Spawn("mptc07", "Play", pos - Vector3.up * 0.5f * size, rot, 0.5f * size, false);  // impact ring
+			KisameEffect.Spawn("mptc02", "Play", pos, rot, 0.6f * size, false);                      // splip layer
 		}
 
 		/// <summary>Water-storm dash: vortex + streak ahead.</summary>
 		public static void StormDash(Vector3 pos, Vector3 forward)
 		{
 			var rot = Quaternion.LookRotation(forward.sqrMagnitude > 0.01f ? forward : Vector3.forward, Vector3.up);
-			KisameEffect.Spawn("vwtr01", "Play", pos + Vector3.up * 0.9f, rot, 0.55f);        // ground vortex
+			KisameEffect.Spawn("vwtr01", "Play", pos + Vector3.up * 0.9f, rot, 0.55f, false);        // ground vortex
 			// forward is not normalized, so the streak sits 1.5 × its length ahead, or at pos when
 			// it is zero.
-			KisameEffect.Spawn("vwtr03", "Play", pos + forward * 1.5f, rot, 0.9f);            // particle streak
+			KisameEffect.Spawn("vwtr03", "Play", pos + forward * 1.5f, rot, 0.9f, false);            // particle streak
 		}
 
 		/// <summary>Unlit soft-cloud for an icon: the cloud-remap shader with the remap disabled,

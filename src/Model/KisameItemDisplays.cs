@@ -77,7 +77,7 @@ namespace KisameSurvivor.Model
             // If this returns early, RuleSet stays null and Attach does nothing.
             if (!cm || !cl || !cm.itemDisplayRuleSet)
             {
-                KisamePlugin.Log.LogWarning("Commando item display rules not found; Ultron will not show items.");
+                KisamePlugin.Log.LogWarning("Commando item display rules not found; Kisame will not show items.");
                 return;
             }
             RuleSet = cm.itemDisplayRuleSet;
@@ -125,7 +125,7 @@ namespace KisameSurvivor.Model
             if (!_loggedRatio)
             {
                 _loggedRatio = true;
-                KisamePlugin.Log.LogInfo($"Item displays: Ultron/Commando scale {ratio:0.00} (build factor {BuildFactor})");
+                KisamePlugin.Log.LogInfo($"Item displays: Kisame/Commando scale {ratio:0.00} (build factor {BuildFactor})");
             }
 
             // Anchors without a mapped bone sit on the chest.
