@@ -108,20 +108,12 @@ public static class Program
                 _kisame.inventory.GiveItem(item, 1);
                 Run(1);
                 break;
-            case "primary": Press(i => i.skill1.PushState(true), Hold()); break;
-            case "secondary": Press(i => i.skill2.PushState(true), Hold()); break;
-            case "utility": Press(i => i.skill3.PushState(true), Hold()); break;
-            case "special": Press(i => i.skill4.PushState(true), Hold()); break;
-            case "jump": Press(i => i.jump.PushState(true), 1f / Fps); break;
-            case "move":
-                var target = new Vector3(F(1), 0f, F(2));
-                Press(i =>
-                {
-                    var to = target - _kisame.transform.position;
-                    to.y = 0f;
-                    i.moveVector = to.magnitude > 0.1f ? to.normalized : Vector3.zero;
-                }, F(3));
-                break;
+            case "primary": Press(0, Hold()); break;
+            case "secondary": Press(1, Hold()); break;
+            case "utility": Press(2, Hold()); break;
+            case "special": Press(3, Hold()); break;
+            case "jump": Press(4, 1f / Fps); break;
+            case "move": Press(-1, F(3), new Vector3(F(1), 0f, F(2))); break;
             case "hurt":
                 _kisame.healthComponent.TakeDamage(new DamageInfo { damage = F(1), position = _kisame.corePosition });
                 Run(1);
@@ -135,34 +127,38 @@ public static class Program
         }
     }
 
-    /// <summary>Holds an input for the given seconds (at least one frame), then releases everything for a frame.</summary>
-    private static void Press(Action<InputBankTest> hold, float seconds)
+    /// <summary>
+    /// Holds button 0-3 (skills) or 4 (jump), or walks toward a point, for the given seconds (at least one
+    /// frame), then lets go for a frame.
+    /// </summary>
+    private static void Press(int button, float seconds, Vector3? toward = null)
     {
         if (seconds < 0f) throw new ArgumentException("negative time");
         for (int f = Math.Max(1, (int)Math.Round(seconds * Fps)); f > 0; f--)
         {
-            Release(false);
-            hold(_input);
-            Engine.Step();
+            if (toward.HasValue)
+            {
+                var to = toward.Value - _kisame.transform.position;
+                to.y = 0f;
+                _input.moveVector = to.magnitude > 0.1f ? to.normalized : Vector3.zero;
+            }
+            Frame(button);
         }
-        Release(true);
-        Engine.Step();
+        Run(1);
     }
 
-    private static void Release(bool move)
+    /// <summary>One frame with each button pushed once, down only for <paramref name="held"/>.</summary>
+    private static void Frame(int held)
     {
-        _input.skill1.PushState(false); _input.skill2.PushState(false); _input.skill3.PushState(false);
-        _input.skill4.PushState(false); _input.jump.PushState(false);
-        if (move) _input.moveVector = Vector3.zero;
+        _input.skill1.PushState(held == 0); _input.skill2.PushState(held == 1); _input.skill3.PushState(held == 2);
+        _input.skill4.PushState(held == 3); _input.jump.PushState(held == 4);
+        Engine.Step();
     }
 
     private static void Run(int frames)
     {
-        for (int f = 0; f < frames; f++)
-        {
-            Release(true);
-            Engine.Step();
-        }
+        _input.moveVector = Vector3.zero;
+        for (int f = 0; f < frames; f++) Frame(-1);
     }
 
     private static GameObject Keep(GameObject go)
