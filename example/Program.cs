@@ -194,10 +194,13 @@ public static class Program
 
     private static string V(Vector3 v) => $"({v.x:0.00}, {v.y:0.00}, {v.z:0.00})";
 
-    /// <summary>The objects the plug-in put into the scene since <paramref name="from"/>, then one line per body.</summary>
+    /// <summary>
+    /// The objects the plug-in put into the scene since <paramref name="from"/> (root objects, also those already
+    /// destroyed, whose parent links stay), then one line per body.
+    /// </summary>
     private static void Report(int from)
     {
-        var made = Made.Skip(from).Where(g => !Own.Contains(g) && !Own.Contains(g.transform.root.gameObject) && g.transform.parent == null)
+        var made = Made.Skip(from).Where(g => !Own.Contains(g) && !Own.Contains(g.transform.root.gameObject) && g.transform.parent is null)
                        .GroupBy(g => g.name).Select(g => $"{g.Key} x{g.Count()}");
         Console.WriteLine("  new: " + (made.Any() ? string.Join(", ", made) : "none"));
         foreach (var b in Bodies.Where(b => b))
