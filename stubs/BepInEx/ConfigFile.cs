@@ -24,8 +24,6 @@ namespace BepInEx.Configuration
         private readonly List<(string Section, string Key, string Description, Type Type, object Default, Func<object> Value)> _entries
             = new List<(string, string, string, Type, object, Func<object>)>();
 
-        public string ConfigFilePath => _path;
-
         public ConfigFile(string path, BepInPlugin owner)
         {
             _path = path;

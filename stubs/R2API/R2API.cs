@@ -12,15 +12,14 @@ namespace R2API
     {
         internal static readonly List<GameObject> Bodies = new List<GameObject>();
         internal static readonly List<SurvivorDef> Survivors = new List<SurvivorDef>();
-        internal static readonly List<SkillDef> Skills = new List<SkillDef>();
-        internal static readonly List<SkillFamily> SkillFamilies = new List<SkillFamily>();
         internal static readonly List<BuffDef> Buffs = new List<BuffDef>();
         internal static readonly List<System.Type> StateTypes = new List<System.Type>();
 
         public static bool AddBody(GameObject bodyPrefab) { Bodies.Add(bodyPrefab); return true; }
         public static bool AddSurvivorDef(SurvivorDef survivorDef) { Survivors.Add(survivorDef); return true; }
-        public static bool AddSkillDef(SkillDef skillDef) { Skills.Add(skillDef); return true; }
-        public static bool AddSkillFamily(SkillFamily skillFamily) { SkillFamilies.Add(skillFamily); return true; }
+        // Skills need no catalog here: bodies reach theirs through their GenericSkills.
+        public static bool AddSkillDef(SkillDef skillDef) => true;
+        public static bool AddSkillFamily(SkillFamily skillFamily) => true;
         public static bool AddBuffDef(BuffDef buffDef) { Buffs.Add(buffDef); return true; }
         public static SerializableEntityStateType AddEntityState<T>(out bool wasAdded) where T : EntityState
         {

@@ -1,5 +1,5 @@
 // Stand-in for the game's (RoR2) loading and catalogs (host library not served here): RoR2Application.LoadGame builds
-// the item, body, survivor, buff and skill catalogs from the game's own content plus what R2API.ContentAddition
+// the item, body, survivor and buff catalogs from the game's own content plus what R2API.ContentAddition
 // registered, then raises onLoad. Language resolves LanguageAPI tokens; LegacyResourcesAPI serves the Commando body.
 using System.Collections.Generic;
 using System.Linq;
@@ -32,8 +32,6 @@ namespace RoR2
             for (int i = 0; i < SurvivorCatalog.survivorDefs.Length; i++) SurvivorCatalog.survivorDefs[i].survivorIndex = (SurvivorIndex)i;
             BuffCatalog.buffDefs = ContentAddition.Buffs.ToArray();
             for (int i = 0; i < BuffCatalog.buffDefs.Length; i++) BuffCatalog.buffDefs[i].buffIndex = (BuffIndex)i;
-            SkillCatalog.skillDefs = GameContent.Skills.Concat(ContentAddition.Skills).ToArray();
-            for (int i = 0; i < SkillCatalog.skillDefs.Length; i++) SkillCatalog.skillDefs[i].skillIndex = i;
             onLoad?.Invoke();
         }
     }
@@ -74,7 +72,6 @@ namespace RoR2
             int i = System.Array.FindIndex(survivorDefs, d => d && d.cachedName == survivorName);
             return i < 0 ? SurvivorIndex.None : (SurvivorIndex)i;
         }
-        public static SurvivorDef GetSurvivorDef(SurvivorIndex index) => (uint)index < (uint)survivorDefs.Length ? survivorDefs[(int)index] : null;
     }
 
     public static class BuffCatalog
@@ -94,12 +91,6 @@ namespace RoR2
             return i < 0 ? ItemIndex.None : (ItemIndex)i;
         }
         public static ItemDef GetItemDef(ItemIndex index) => (uint)index < (uint)itemDefs.Length ? itemDefs[(int)index] : null;
-    }
-
-    public static class SkillCatalog
-    {
-        internal static SkillDef[] skillDefs = new SkillDef[0];
-        public static IEnumerable<SkillDef> allSkillDefs => skillDefs;
     }
 
     public static class ViewablesCatalog

@@ -41,10 +41,10 @@ namespace RoR2
         public MeshReplacement[] meshReplacements;
         public ProjectileGhostReplacement[] projectileGhostReplacements;
         public MinionSkinReplacement[] minionSkinReplacements;
-        public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
-        public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        public struct ProjectileGhostReplacement { public GameObject projectilePrefab, projectileGhostReplacementPrefab; }
-        public struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
+        public struct GameObjectActivation { }
+        public struct MeshReplacement { }
+        public struct ProjectileGhostReplacement { }
+        public struct MinionSkinReplacement { }
     }
 
     public class ItemDisplayRuleSet : ScriptableObject

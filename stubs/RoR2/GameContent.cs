@@ -12,7 +12,6 @@ namespace RoR2
     internal static class GameContent
     {
         internal static readonly List<ItemDef> Items = new List<ItemDef>();
-        internal static readonly List<SkillDef> Skills = new List<SkillDef>();
         static GameObject _commando;
 
         // Built straight as prefabs (Unity stand-in's BuildingPrefabs): no lifecycle, not in the scene.
@@ -74,7 +73,6 @@ namespace RoR2
             def.activationState = new SerializableEntityStateType(typeof(Idle));
             def.activationStateMachineName = machine;
             def.baseRechargeInterval = recharge;
-            Skills.Add(def);
             var family = ScriptableObject.CreateInstance<SkillFamily>();
             family.name = name + "Family";
             family.variants = new[] { new SkillFamily.Variant { skillDef = def, viewableNode = new ViewablesCatalog.Node(name, false) } };

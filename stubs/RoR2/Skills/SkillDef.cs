@@ -16,7 +16,6 @@ namespace RoR2.Skills
         public bool resetCooldownTimerOnUse, fullRestockOnAssign = true, dontAllowPastMaxStocks, beginSkillCooldownOnSkillEnd,
             cancelSprintingOnActivation, forceSprintDuringState, canceledFromSprinting, isCombatSkill, mustKeyPress;
         public InterruptPriority interruptPriority;
-        public int skillIndex = -1;
     }
 
     public class SkillFamily : ScriptableObject
