@@ -57,11 +57,11 @@ namespace KisameSurvivor.Audio
             AudioClip clip = null;
             try
             {
-                clip = Decode(File.ReadAllBytes(Path.Combine(_dir ?? "audio", rel)), "audio/" + rel);
+                clip = Decode(File.ReadAllBytes(Path.Combine(_dir, rel)), "audio/" + rel);
             }
             catch (Exception e)
             {
-                KisamePlugin.Log?.LogWarning($"Sound audio/{rel} not played: {e.Message}");
+                KisamePlugin.Log.LogWarning($"Sound audio/{rel} not played: {e.Message}");
             }
             Cache[rel] = clip;
             return clip;
