@@ -4,7 +4,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using R2API;
-using RoR2.Skills;
 using UnityEngine;
 
 namespace RoR2
