@@ -75,7 +75,7 @@ namespace KisameSurvivor.Tests
         }
 
         [Fact]
-        public void EffectPlayerScrollsItsOwnMaterialAndDestroysOnlyAOneShotAfterItsClip()
+        public void EffectPlayerScrollsItsOwnMaterialAndDestroysOnlyAOneShotAndItsCopyAfterItsClip()
         {
             var clip = new KisameClip
             {
@@ -103,9 +103,12 @@ namespace KisameSurvivor.Tests
             Assert.Equal(-0.25f, onceRenderer.material.mainTextureOffset.y, 3);
             Assert.Equal(new Vector2(2f, 3f), onceRenderer.material.mainTextureScale);
             Assert.Equal(default(Vector2), shared.mainTextureOffset);
+            var copy = onceRenderer.material;
 
             for (int f = 0; f < 36; f++) Engine.Step();
             Assert.True(!once, "the one-shot outlived its clip");
+            Assert.True(!copy, "the one-shot's material copy outlived it");
+            Assert.True(shared);
             Assert.True(looping);
             Assert.Equal(0.1f, loopRenderer.material.mainTextureOffset.x, 3);
         }

@@ -176,6 +176,8 @@ namespace KisameSurvivor.Fx
 			Material mat;
 			if (Mats.TryGetValue(key, out mat) && mat) return mat;
 			mat = Cloud(key, tex, Color.white, 1f, 1f, Blend.Alpha, false, false);
+			// fallback: HG standard with the texture, as the other materials fall back
+			if (!mat) { mat = new Material(KisameAssets.GetHGStandard()) { name = key }; if (tex) mat.mainTexture = tex; }
 			mat.SetFloat("_DisableRemapOn", 1f); mat.EnableKeyword("DISABLEREMAP");
 			mat.SetFloat("_Cull", 2f);
 			if (depthWrite)   // the game's own ZBuffer variant (renderer writes depth): no transparent-bucket sorting
@@ -546,6 +548,7 @@ namespace KisameSurvivor.Fx
 	{
 		private Material _mat;
 		private void Start() { var r = GetComponent<MeshRenderer>(); if (r) _mat = r.material; }
+		private void OnDestroy() { if (_mat) Destroy(_mat); }
 		private void Update()
 		{
 			// liquid: the UVs flow along the mesh

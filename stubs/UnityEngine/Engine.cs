@@ -15,8 +15,8 @@ namespace UnityEngine
         public static event Action<GameObject> Created;
         internal static void OnCreated(GameObject g) => Created?.Invoke(g);
 
-        const int Awake = 0, Start = 1, FixedUpdate = 2, LateUpdate = 4;
-        static readonly string[] Names = { "Awake", "Start", "FixedUpdate", "Update", "LateUpdate" };
+        const int Awake = 0, Start = 1, FixedUpdate = 2, LateUpdate = 4, OnDestroy = 5;
+        static readonly string[] Names = { "Awake", "Start", "FixedUpdate", "Update", "LateUpdate", "OnDestroy" };
         static readonly Dictionary<Type, MethodInfo[]> magic = new Dictionary<Type, MethodInfo[]>();
         static readonly List<MonoBehaviour> live = new List<MonoBehaviour>();
         static readonly List<(Object o, double due)> doomed = new List<(Object, double)>();
@@ -80,7 +80,8 @@ namespace UnityEngine
             live.RemoveAll(b => b.dead || b.go.prefab);
         }
 
-        // Immediate destruction: a GameObject takes its children and components with it.
+        // Immediate destruction: a GameObject takes its children and components with it. Behaviours that woke get
+        // OnDestroy.
         internal static void Kill(Object o)
         {
             if (!o) return;
@@ -90,7 +91,7 @@ namespace UnityEngine
                 g.Tree(tree);
                 foreach (var x in tree)
                 {
-                    foreach (var c in x.comps) c.dead = true;
+                    foreach (var c in x.comps.ToArray()) { if (c is MonoBehaviour b && b.awoken && !b.dead) Call(b, OnDestroy); c.dead = true; }
                     x.dead = true;
                 }
                 g.tr.p?.kids.Remove(g.tr);
@@ -98,6 +99,7 @@ namespace UnityEngine
             else if (o is Component c)
             {
                 if (c is Transform) return;
+                if (c is MonoBehaviour b && b.awoken && !c.dead) Call(b, OnDestroy);
                 c.go.comps.Remove(c);
                 c.dead = true;
             }
