@@ -275,7 +275,6 @@ namespace KisameSurvivor.Fx
         // The per-instance copies from Init go with the effect.
         private void OnDestroy()
         {
-            if (_mats == null) return;
             foreach (var m in _mats) if (m) UnityEngine.Object.Destroy(m);
         }
     }

@@ -91,7 +91,7 @@ namespace UnityEngine
                 g.Tree(tree);
                 foreach (var x in tree)
                 {
-                    foreach (var c in x.comps.ToArray()) { if (c is MonoBehaviour b && b.awoken && !b.dead) Call(b, OnDestroy); c.dead = true; }
+                    foreach (var c in x.comps) { if (c is MonoBehaviour b && b.awoken && !b.dead) Call(b, OnDestroy); c.dead = true; }
                     x.dead = true;
                 }
                 g.tr.p?.kids.Remove(g.tr);

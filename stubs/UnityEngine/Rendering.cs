@@ -97,7 +97,7 @@ namespace UnityEngine
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false)
         {
             if (data == null || data.Length < 24) return false;
-            for (int i = 0; i < Png.Length; i++) if (i < 8 || i > 11 ? data[i] != Png[i] : false) return false;
+            for (int i = 0; i < Png.Length; i++) if ((i < 8 || i > 11) && data[i] != Png[i]) return false;
             int w = data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19], h = data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23];
             if (w <= 0 || h <= 0) return false;
             tex.width = w;
