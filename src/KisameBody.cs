@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using KisameSurvivor.Audio;
 using KisameSurvivor.Model;
 using KisameSurvivor.States;
 using R2API;

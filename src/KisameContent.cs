@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using R2API;
 using RoR2;
-using UnityEngine;
 
 namespace KisameSurvivor
 {

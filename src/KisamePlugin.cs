@@ -1,5 +1,4 @@
 using BepInEx;
-using R2API;
 using R2API.Utils;
 using RoR2;
 using BepInEx.Logging;

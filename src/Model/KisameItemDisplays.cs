@@ -1,4 +1,3 @@
-using R2API;
 using RoR2;
 using System;
 using System.Collections.Generic;

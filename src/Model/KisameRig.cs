@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using HG;
 using KisameSurvivor.Data;
 using KisameSurvivor.Fx;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using EntityStates;
 using KisameSurvivor.Audio;
 using RoR2;
 using RoR2.Projectile;
