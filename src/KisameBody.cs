@@ -63,7 +63,7 @@ namespace KisameSurvivor
             var death = BodyPrefab.GetComponent<CharacterDeathBehavior>();
             if (death)
             {
-                death.deathState = new EntityStates.SerializableEntityStateType(typeof(KisameSurvivor.States.KisameDeath));
+                death.deathState = new EntityStates.SerializableEntityStateType(typeof(KisameDeath));
             }
 
             // BuildSkin reads ModelLocator.modelTransform, so both steps must follow

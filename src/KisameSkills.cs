@@ -51,7 +51,7 @@ namespace KisameSurvivor
                 isCombatSkill: true,
                 mustKeyPress: false,
                 cancelSprintingOnActivation: false,
-                interruptPriority: EntityStates.InterruptPriority.Any);
+                interruptPriority: InterruptPriority.Any);
 
             SecondarySkillDef = CreateSkillDef(
                 name: "KisameSecondarySharkBomb",
@@ -67,7 +67,7 @@ namespace KisameSurvivor
                 isCombatSkill: true,
                 mustKeyPress: false,
                 cancelSprintingOnActivation: false,
-                interruptPriority: EntityStates.InterruptPriority.Skill);
+                interruptPriority: InterruptPriority.Skill);
 
             // "Body" must match the customName of an EntityStateMachine on the body. The dash runs
             // there, apart from the Weapon machine the other three skills share.
@@ -85,7 +85,7 @@ namespace KisameSurvivor
                 isCombatSkill: false,
                 mustKeyPress: true,
                 cancelSprintingOnActivation: true,
-                interruptPriority: EntityStates.InterruptPriority.PrioritySkill);
+                interruptPriority: InterruptPriority.PrioritySkill);
 
             SpecialSkillDef = CreateSkillDef(
                 name: "KisameSpecialDaikodan",
@@ -101,7 +101,7 @@ namespace KisameSurvivor
                 isCombatSkill: true,
                 mustKeyPress: true,
                 cancelSprintingOnActivation: true,
-                interruptPriority: EntityStates.InterruptPriority.PrioritySkill);
+                interruptPriority: InterruptPriority.PrioritySkill);
 
             ContentAddition.AddSkillDef(PrimarySkillDef);
             ContentAddition.AddSkillDef(SecondarySkillDef);
@@ -160,7 +160,7 @@ namespace KisameSurvivor
             // Resolved lazily because BodyCatalog is not built when this handler is subscribed in
             // Awake. If the body is never registered, the index stays None and the lookup repeats
             // on every hit.
-            if (_kisameIndex == RoR2.BodyIndex.None)
+            if (_kisameIndex == BodyIndex.None)
                 _kisameIndex = BodyCatalog.FindBodyIndex(KisameBody.BodyPrefab);
             if (attacker.bodyIndex != _kisameIndex) return;
 
@@ -188,7 +188,7 @@ namespace KisameSurvivor
         /// gives 1. beginSkillCooldownOnSkillEnd makes the 6 s utility cooldown count from the end
         /// of the dash, not its start.
         /// </summary>
-        private static RoR2.Skills.SkillDef CreateSkillDef(
+        private static SkillDef CreateSkillDef(
             string name,
             string nameToken,
             string descToken,
@@ -202,9 +202,9 @@ namespace KisameSurvivor
             bool isCombatSkill,
             bool mustKeyPress,
             bool cancelSprintingOnActivation,
-            EntityStates.InterruptPriority interruptPriority)
+            InterruptPriority interruptPriority)
         {
-            var def = ScriptableObject.CreateInstance<RoR2.Skills.SkillDef>();
+            var def = ScriptableObject.CreateInstance<SkillDef>();
             def.skillName = name;
             def.name = name;
             def.skillNameToken = nameToken;
@@ -258,7 +258,7 @@ namespace KisameSurvivor
         /// Each slot gets its own one-variant family, named per slot so the four stay distinct. The
         /// family is set through the _skillFamily field directly.
         /// </summary>
-        private static void AssignSkillSlot(GenericSkill slot, RoR2.Skills.SkillDef def, string name)
+        private static void AssignSkillSlot(GenericSkill slot, SkillDef def, string name)
         {
             var family = ScriptableObject.CreateInstance<SkillFamily>();
             family.name = $"KisameBody{name}Family";
@@ -268,7 +268,7 @@ namespace KisameSurvivor
                 {
                     skillDef = def,
                     unlockableDef = null,
-                    viewableNode = new RoR2.ViewablesCatalog.Node(def.skillNameToken, false),
+                    viewableNode = new ViewablesCatalog.Node(def.skillNameToken, false),
                 }
             };
             family.defaultVariantIndex = 0;
@@ -277,6 +277,6 @@ namespace KisameSurvivor
         }
 
         // Kisame's body index, resolved on the first matching damage event.
-        private static RoR2.BodyIndex _kisameIndex = RoR2.BodyIndex.None;
+        private static BodyIndex _kisameIndex = BodyIndex.None;
     }
 }

@@ -409,7 +409,7 @@ namespace KisameSurvivor.Fx
 					for (int i = 0; i < ti; i++) tris[i] = (int)br.ReadUInt32();
 					// 16-bit indices address at most 65535 vertices, so larger meshes switch to
 					// 32-bit indices.
-					var mesh = new Mesh { name = "KisameFx_" + name, indexFormat = vc > 65000 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16 };
+					var mesh = new Mesh { name = "KisameFx_" + name, indexFormat = vc > 65000 ? IndexFormat.UInt32 : IndexFormat.UInt16 };
 					// Vertices are assigned before triangles because Unity checks every index
 					// against the current vertex count.
 					mesh.vertices = v; mesh.normals = nr; mesh.uv = uv; mesh.triangles = tris;

@@ -3,7 +3,6 @@ using KisameSurvivor.Data;
 using RoR2;
 using System.Collections.Generic;
 using UnityEngine;
-using CharacterModel = RoR2.CharacterModel;
 
 namespace KisameSurvivor.Model
 {

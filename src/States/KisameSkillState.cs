@@ -25,7 +25,7 @@ namespace KisameSurvivor.States
         public override void OnEnter()
         {
             base.OnEnter();
-            var t = base.GetModelTransform();
+            var t = GetModelTransform();
             Model = t ? t.GetComponent<KisameModelController>() : null;
         }
 
@@ -65,7 +65,7 @@ namespace KisameSurvivor.States
         /// which slot it came from.
         /// </summary>
         public static DamageTypeCombo WithDamageSource(DamageType type, DamageSource source)
-            => new DamageTypeCombo((DamageTypeCombo)type, DamageTypeExtended.Generic, source);
+            => new DamageTypeCombo(type, DamageTypeExtended.Generic, source);
 
         protected virtual DamageSource Source => DamageSource.Primary;
 
@@ -488,7 +488,7 @@ namespace KisameSurvivor.States
         {
             Audio.KisameAudio.Voice("death", 1, 1f, 0f, 1f, transform.position);
             var modelBase = GetModelTransform();
-            var model = modelBase ? modelBase.GetComponent<Model.KisameModelController>() : null;
+            var model = modelBase ? modelBase.GetComponent<KisameModelController>() : null;
             if (model is null) return;
             model.PlayAction("Death", 2.5f, 1f);
         }
