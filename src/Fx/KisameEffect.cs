@@ -189,8 +189,6 @@ namespace KisameSurvivor.Fx
     public sealed class KisameEffectPlayer : MonoBehaviour
     {
         private KisameClip _clip;
-        private SkinnedMeshRenderer[] _renderers;
-        private string[] _names;
         private Material[] _mats;
         private KisameChannel[] _offset;
         private KisameChannel[] _scale;
@@ -205,7 +203,6 @@ namespace KisameSurvivor.Fx
         public void Init(KisameClip clip, KisameModelPack pack, SkinnedMeshRenderer[] renderers, bool loop)
         {
             _clip = clip;
-            _renderers = renderers;
             _loop = loop;
             int n = renderers.Length;
             _mats = new Material[n];

@@ -535,7 +535,7 @@ namespace KisameSurvivor.Fx
 			go.transform.position = position;
 			go.transform.rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
 			// Radius 9 gives 0.16 × 2 = 0.32; any radius below 1.125 stays at the floor of 0.04.
-			var wings = Part(go.transform, "burst", BurstUnit * Mathf.Max(0.25f, radius / 4.5f));
+			Part(go.transform, "burst", BurstUnit * Mathf.Max(0.25f, radius / 4.5f));
 			var pop = go.AddComponent<KisameFxPop>();
 			// This uses the same radius threshold as the sound choice above.
 			pop.Life = radius > 3f ? 0.6f : 0.4f;

@@ -54,11 +54,10 @@ namespace KisameSurvivor.States
             _scale = Mathf.Min(2.5f, 1f + _eaten * 0.15f + _age * 0.22f);
             transform.localScale = Vector3.one * (VisualScale * _scale);
             float step = Speed * Time.fixedDeltaTime;
-            Vector3 pos = transform.position;
             float radius = 0.45f * _scale;
             // Casts one step ahead plus a 0.05 margin. On a hit, the orb stops 0.2 short of the
             // surface before detonating.
-            if (Physics.SphereCast(pos, radius, _dir, out RaycastHit hit, step + 0.05f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.SphereCast(transform.position, radius, _dir, out RaycastHit hit, step + 0.05f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 transform.position += _dir * Mathf.Max(0f, hit.distance - 0.2f);
                 Detonate();
@@ -79,9 +78,7 @@ namespace KisameSurvivor.States
 
         bool TouchingEnemy()
         {
-            Vector3 c = transform.position;
-            float r = 1.2f * _scale;
-            int n = Physics.OverlapSphereNonAlloc(c, r, Hits, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
+            int n = Physics.OverlapSphereNonAlloc(transform.position, 1.2f * _scale, Hits, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
             for (int i = 0; i < n; i++)
             {
                 HurtBox hb = Hits[i] ? Hits[i].GetComponent<HurtBox>() : null;
@@ -98,8 +95,7 @@ namespace KisameSurvivor.States
             // Projectiles are only eaten on the server, so on clients _eaten stays 0 and the orb
             // grows from age alone.
             if (!NetworkServer.active) return;
-            int mask = LayerIndex.projectile.mask;
-            int n = Physics.OverlapSphereNonAlloc(transform.position, 1.15f * _scale, Hits, mask, QueryTriggerInteraction.Collide);
+            int n = Physics.OverlapSphereNonAlloc(transform.position, 1.15f * _scale, Hits, LayerIndex.projectile.mask, QueryTriggerInteraction.Collide);
             for (int i = 0; i < n; i++)
             {
                 if (!Hits[i]) continue;

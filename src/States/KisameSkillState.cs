@@ -391,11 +391,10 @@ namespace KisameSurvivor.States
                 if (!hs || !hs.body || !_passed.Add(hs)) continue;
                 _struck++;
                 var body = hs.body;
-                float coefficient = DamageCoefficient;
                 hs.TakeDamage(new DamageInfo
                 {
                     attacker = gameObject, inflictor = gameObject,
-                    damage = damageStat * coefficient,
+                    damage = damageStat * DamageCoefficient,
                     damageType = WithDamageSource(DamageType.Generic, DamageSource.Utility),
                     damageColorIndex = DamageColorIndex.Default,
                     position = body.corePosition, force = Vector3.zero,
