@@ -192,13 +192,13 @@ namespace KisameSurvivor
             modelController.IsLobbyDisplay = false;
 
             // HurtBox under the model
-            var hurtboxGroupGo = new GameObject("MainHurtBox");
+            var hurtboxGo = new GameObject("MainHurtBox");
             // entityPrecise is the layer precise hit detection searches, so this collider must
             // stay on it.
-            hurtboxGroupGo.layer = LayerIndex.entityPrecise.intVal;
-            hurtboxGroupGo.transform.SetParent(mdl.transform, false);
-            hurtboxGroupGo.transform.localPosition = new Vector3(0f, 0.95f, 0f);
-            var capsule = hurtboxGroupGo.AddComponent<CapsuleCollider>();
+            hurtboxGo.layer = LayerIndex.entityPrecise.intVal;
+            hurtboxGo.transform.SetParent(mdl.transform, false);
+            hurtboxGo.transform.localPosition = new Vector3(0f, 0.95f, 0f);
+            var capsule = hurtboxGo.AddComponent<CapsuleCollider>();
             capsule.radius = 0.40f;
             capsule.height = 1.7f;
             // Direction 1 is the Y axis. Centred 0.95 up with height 1.7, the capsule spans about
@@ -206,7 +206,7 @@ namespace KisameSurvivor
             capsule.direction = 1;
 
             var hbg = mdl.AddComponent<HurtBoxGroup>();
-            var hb = hurtboxGroupGo.AddComponent<HurtBox>();
+            var hb = hurtboxGo.AddComponent<HurtBox>();
             hb.isBullseye = true;
             hb.isSniperTarget = true;
             hb.damageModifier = HurtBox.DamageModifier.Normal;
@@ -223,7 +223,7 @@ namespace KisameSurvivor
             // Entries are looked up by this name string.
             childLocator.transformPairs = new ChildLocator.NameTransformPair[]
             {
-                new ChildLocator.NameTransformPair { name = "MainHurtbox", transform = hurtboxGroupGo.transform },
+                new ChildLocator.NameTransformPair { name = "MainHurtbox", transform = hurtboxGo.transform },
             };
 
             // ModelLocator — use ModelBase as the model base.

@@ -468,13 +468,13 @@ namespace KisameSurvivor.States
             Vector3 origin = characterBody.corePosition + dir * 1.4f;
             var go = Fx.KisameEffect.Spawn("great", "Fly", origin, Quaternion.LookRotation(dir, Vector3.up), 0.5f, true);
             // Tells whether the bundle art loaded; this picks the visual scale below.
-            bool nativeEcho = go != null;
+            bool hasBundleArt = go != null;
             // Fallback look for installs without bundle art.
             if (!go) go = Fx.KisameFx.SpawnShark(origin, Quaternion.LookRotation(dir, Vector3.up), 1.8f);
-            var beam = go.AddComponent<KisameDaikodan>();
-            beam.Init(gameObject, GetTeam(), damageStat, RollCrit(), dir);
+            var orb = go.AddComponent<KisameDaikodan>();
+            orb.Init(gameObject, GetTeam(), damageStat, RollCrit(), dir);
             // Escala visual según el modelo que se haya usado.
-            beam.VisualScale = nativeEcho ? 0.5f : 1.7f;
+            orb.VisualScale = hasBundleArt ? 0.5f : 1.7f;
         }
 
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.PrioritySkill;
@@ -486,8 +486,8 @@ namespace KisameSurvivor.States
         public override void PlayDeathAnimation(float crossfadeDuration = 0.1f)
         {
             Audio.KisameAudio.Voice("death", 1, 1f, 0f, 1f, transform.position);
-            var modelBase = GetModelTransform();
-            var model = modelBase ? modelBase.GetComponent<KisameModelController>() : null;
+            var modelTransform = GetModelTransform();
+            var model = modelTransform ? modelTransform.GetComponent<KisameModelController>() : null;
             if (model is null) return;
             model.PlayAction("Death", 2.5f, 1f);
         }
