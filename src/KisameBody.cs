@@ -258,7 +258,7 @@ namespace KisameSurvivor
                 // Start from the existing camera data (or the basic preset) and adjust pivot and position.
                 var data = camParams.cameraParams ? camParams.cameraParams.data : CharacterCameraParamsData.basic;
                 // Matches the CameraPivot height set above.
-                data.pivotVerticalOffset = 1.35f;
+                data.pivotVerticalOffset = camParent.localPosition.y;
                 data.idealLocalCameraPos = new Vector3(1.6f, 0.20f, -6.2f);
                 ccp.data = data;
                 camParams.cameraParams = ccp;
